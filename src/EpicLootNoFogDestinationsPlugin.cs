@@ -259,7 +259,7 @@ namespace ValheimEpicLootNoFogDestinations
                 if (bounties != null)
                 {
                     BountyListElement element = NativeBridge.SelectedBounty(bounties);
-                    if (!element || element.BountyInfo.State != BountyState.Offered) return;
+                    if (!element || element.BountyInfo.State != BountyState.Available) return;
                     button = bounties.MainButton;
                     biome = element.BountyInfo.Biome;
                 }
@@ -290,7 +290,7 @@ namespace ValheimEpicLootNoFogDestinations
                 MerchantListPanel<BountyListElement> bounties = panel as MerchantListPanel<BountyListElement>;
                 if (bounties == null) return true;
                 BountyListElement element = NativeBridge.SelectedBounty(bounties);
-                if (!element || element.BountyInfo.State != BountyState.Offered) return true;
+                if (!element || element.BountyInfo.State != BountyState.Available) return true;
                 biome = element.BountyInfo.Biome;
             }
             Vector3 ignored;
