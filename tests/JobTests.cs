@@ -124,9 +124,7 @@ namespace ValheimEpicLootNoFogDestinations.Tests
         {
             Start(true);
             game.Do("explore 0 1000 300");
-            TreasureMapListPanel maps = game.Treasure(Heightmap.Biome.Meadows);
-            game.Trade(maps);
-            Assert.True(maps.Items[0].AlreadyPurchased);
+            game.Do("treasure Meadows");
             Match centre = Regex.Match(Log, @"Bought treasure map in Meadows at \((\S+), (\S+)\)\.");
             Vector3 point = new Vector3(float.Parse(centre.Groups[1].Value, CultureInfo.InvariantCulture), 0f, float.Parse(centre.Groups[2].Value, CultureInfo.InvariantCulture));
             Assert.True(NativeBridge.IsExplored(Minimap.instance, point));
@@ -146,15 +144,12 @@ namespace ValheimEpicLootNoFogDestinations.Tests
             game.Do("bounty Swamp");
             game.Do("share -3000 0 300");
             game.Do("wait 6");
-            AvailableBountiesListPanel shared = game.Bounty(Heightmap.Biome.Swamp);
-            game.Trade(shared);
-            Assert.Equal(BountyState.InProgress, shared.Items[0].BountyInfo.State);
+            game.Do("bounty Swamp");
             // Within the 5 s between scans, only a dropped index scans the new map at once.
             game.Do("resetmap");
             game.Do("explore -3000 1000 300");
-            AvailableBountiesListPanel explored = game.Bounty(Heightmap.Biome.Swamp);
-            game.Trade(explored);
-            Assert.Equal(BountyState.InProgress, explored.Items[0].BountyInfo.State);
+            game.Do("bounty Swamp");
+            Assert.Equal(2, Regex.Matches(Log, "Accepted bounty in Swamp").Count);
         }
 
         [Fact]
@@ -162,13 +157,10 @@ namespace ValheimEpicLootNoFogDestinations.Tests
         {
             Start(true);
             game.Do("enabled false");
-            TreasureMapListPanel free = game.Treasure(Heightmap.Biome.Plains);
-            game.Trade(free);
-            Assert.True(free.Items[0].AlreadyPurchased);
+            game.Do("treasure Plains");
             game.Do("enabled true");
-            TreasureMapListPanel held = game.Treasure(Heightmap.Biome.Plains);
-            game.Trade(held);
-            Assert.False(held.Items[0].AlreadyPurchased);
+            game.Do("treasure Plains");
+            Assert.Single(Regex.Matches(Log, "Bought treasure map in Plains"));
         }
 
         [Fact]
@@ -177,9 +169,8 @@ namespace ValheimEpicLootNoFogDestinations.Tests
             Start(true);
             UnityEngine.Object.Destroy(Chainloader.PluginInfos[EpicLootNoFogDestinationsPlugin.PluginGuid].Instance);
             Assert.False(Harmony.HasAnyPatches(EpicLootNoFogDestinationsPlugin.PluginGuid));
-            TreasureMapListPanel maps = game.Treasure(Heightmap.Biome.Plains);
-            game.Trade(maps);
-            Assert.True(maps.Items[0].AlreadyPurchased);
+            game.Do("treasure Plains");
+            Assert.Contains("Bought treasure map in Plains", Log);
         }
 
         [Fact]
