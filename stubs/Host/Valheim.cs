@@ -120,7 +120,6 @@ public class MessageHud
 {
     public enum MessageType
     {
-        TopLeft = 1,
         Center = 2
     }
 }
