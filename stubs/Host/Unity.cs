@@ -113,7 +113,7 @@ namespace UnityEngine
         {
             Coroutine coroutine = new Coroutine(routine);
             Coroutines.Add(coroutine);
-            if (!Resume(coroutine)) Coroutines.Remove(coroutine);
+            Resume(coroutine);
             return coroutine;
         }
 
@@ -122,18 +122,22 @@ namespace UnityEngine
             Coroutines.Remove(coroutine);
         }
 
-        internal bool Resume(Coroutine coroutine)
+        /// <summary>
+        /// Runs the coroutine to its next yield; one that ends or throws is dropped.
+        /// </summary>
+        internal void Resume(Coroutine coroutine)
         {
+            bool running = false;
             try
             {
-                return coroutine.Routine.MoveNext();
+                running = coroutine.Routine.MoveNext();
             }
             catch (Exception exception)
             {
                 // Unity logs a coroutine's exception and ends that coroutine only.
                 System.Console.WriteLine("[Error:Unity] " + exception);
-                return false;
             }
+            if (!running) Coroutines.Remove(coroutine);
         }
 
         /// <summary>
@@ -203,7 +207,7 @@ namespace UnityEngine
             {
                 foreach (Coroutine coroutine in behaviour.Coroutines.ToArray())
                 {
-                    if (behaviour && behaviour.Coroutines.Contains(coroutine) && !behaviour.Resume(coroutine)) behaviour.Coroutines.Remove(coroutine);
+                    if (behaviour && behaviour.Coroutines.Contains(coroutine)) behaviour.Resume(coroutine);
                 }
             }
         }
