@@ -88,7 +88,7 @@ namespace ValheimEpicLootNoFogDestinations
             {
                 // Roll back everything: with index null, Active stays false, and any patches
                 // already applied are removed so no half-installed hooks keep running.
-                compatibilityWarning.Reason = "The required EpicLoot hooks could not be installed. Check the BepInEx log and update/reinstall this add-on.";
+                compatibilityWarning.Reason = CompatibilityWarning.HookFailureReason;
                 if (index != null) index.Reset();
                 index = null;
                 try { if (harmony != null) harmony.UnpatchSelf(); }
@@ -122,7 +122,7 @@ namespace ValheimEpicLootNoFogDestinations
             if (compatibilityWarning.Reason == null || !enabledSetting.Value || !Player.m_localPlayer) return;
             try
             {
-                compatibilityWarning.TryShow(enabledSetting.Value, WorldGenerator.instance, Player.m_localPlayer.GetPlayerID(), UnifiedPopup.IsAvailable() && !UnifiedPopup.IsVisible() && !Console.IsVisible(), delegate(string message) { ShowWarningPopup("EpicLoot: No Fog Destinations — INACTIVE", message); });
+                compatibilityWarning.TryShow(enabledSetting.Value, WorldGenerator.instance, Player.m_localPlayer.GetPlayerID(), UnifiedPopup.IsAvailable() && !UnifiedPopup.IsVisible() && !Console.IsVisible(), delegate(string message) { ShowWarningPopup(CompatibilityWarning.Header, message); });
             }
             catch (Exception exception)
             {
