@@ -402,7 +402,7 @@ namespace ValheimEpicLootNoFogDestinations
                 yield return AccessTools.Method(typeof(Minimap), "Reset");
                 yield return AccessTools.Method(typeof(Minimap), "ResetSharedMapData");
                 yield return AccessTools.Method(typeof(Minimap), "SetMapData");
-                yield return AccessTools.Method(typeof(Minimap), "ResetAndExplore", new[] { typeof(System.Collections.BitArray), typeof(System.Collections.BitArray) });
+                yield return AccessTools.Method(typeof(Minimap), "ResetAndExplore", new[] { typeof(BitArray), typeof(BitArray) });
             }
             /// <summary>
             /// Map data was replaced or cleared, so every cached centre is dropped.
