@@ -602,9 +602,8 @@ namespace ValheimEpicLootNoFogDestinations
                 if (recent.Found && NativeBridge.IsExplored(map, recent.Point))
                 {
                     Vector3 exact;
-                    if (!recheck || NativeBridge.Validate(biome, recent.Point, min, max, CentreRules.InBand(CentreRules.Radius(recent.Point.x, recent.Point.z), min, max), out exact)) { point = recent.Point; return true; }
+                    if (NativeBridge.Validate(biome, recent.Point, min, max, CentreRules.InBand(CentreRules.Radius(recent.Point.x, recent.Point.z), min, max), out exact)) { point = recent.Point; return true; }
                 }
-                if (!recent.Found && !recheck) return false;
             }
             Vector3 selected = Vector3.zero;
             int seenInBand = 0, ties = 0;
